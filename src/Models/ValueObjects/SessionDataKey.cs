@@ -37,7 +37,7 @@ namespace Melnotro.Sdk.Ids.Models.ValueObjects
                 return other.TokenSession is not null && TokenSession.Jti == other.TokenSession.Jti;
             }
 
-            return UserReference.UserId == other.UserReference.UserId && UserReference.TenantId == other.UserReference.TenantId;
+            return other.UserReference is not null && UserReference.UserId == other.UserReference.UserId && UserReference.TenantId == other.UserReference.TenantId;
         }
 
         public override int GetHashCode() =>
