@@ -65,6 +65,7 @@ namespace Melnotro.Sdk.Ids.Services.EventChannels
                 if (key is null)
                 {
                     telemetryEventService.AddEvent("IDS:RealTimeEvents:Client:KeyRetrievalFailed", new KeyValuePair<string, object>("ConnectionType", connectionName));
+                    connectionRepository.TryRemove(connectionName);
                     return false;
                 }
             }
