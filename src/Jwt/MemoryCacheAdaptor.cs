@@ -31,11 +31,12 @@ namespace Melnotro.Sdk.Ids.Jwt
                 {
                     var state = new CacheEntryAdaptor();
                     TItem ret = await factory(state).ConfigureAwait(false);
-                    // Disposing the real entry before it is committed keeps a null or failed
-                    // result out of the cache.
+                    // Disposing the real entry before its value is set keeps a null or failed
+                    // result out of the cache; no expiry is set on it.
                     if (state.Disposed)
                     {
                         entry.Dispose();
+                        return ret;
                     }
 
                     // An absolute expiration, when set, wins over the relative one.
@@ -45,8 +46,6 @@ namespace Melnotro.Sdk.Ids.Jwt
                     }
                     else
                     {
-                        // If a factory sets neither, the relative expiry is TimeSpan.Zero, which
-                        // the memory cache rejects as not positive.
                         entry.AbsoluteExpirationRelativeToNow = state.AbsoluteExpirationRelativeToNow;
                     }
 
@@ -64,6 +63,7 @@ namespace Melnotro.Sdk.Ids.Jwt
                     if (state.Disposed)
                     {
                         entry.Dispose();
+                        return ret;
                     }
 
                     if (state.AbsoluteExpiration.HasValue)
