@@ -6,6 +6,7 @@ using Melnotro.Sdk.Ids.Models.Configs;
 using Melnotro.Sdk.Ids.Models.ValueObjects;
 using Melnotro.Sdk.Ids.Services.EventChannels;
 using Melnotro.Sdk.Ids.Services.Repositories;
+using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -48,7 +49,7 @@ namespace Melnotro.Sdk.Ids.Tests
         {
             var service = this.Service();
 
-            await Assert.ThrowsAnyAsync<Exception>(() => service.TryConnectByKeyAsync(this.ids.Issuer, "not-issued"));
+            await Assert.ThrowsAsync<HttpClientException>(() => service.TryConnectByKeyAsync(this.ids.Issuer, "not-issued"));
             Assert.StartsWith("LogOutEventBatch-", (string)this.telemetry.Single("ConnectFailed")["ConnectionType"]);
 
             Assert.True(await service.TryConnectByKeyAsync(this.ids.Issuer, await this.ids.TokenAsync("alice")));
