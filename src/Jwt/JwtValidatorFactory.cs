@@ -38,9 +38,8 @@ namespace Melnotro.Sdk.Ids.Jwt
                 lookup.Add(u);
             }
 
-            // Issuers are compared as Uri values, so the token's issuer must be an absolute URI or
-            // the Uri constructor throws.
-            return new DynamicOpenIdJwtValidator(issuer => lookup.Contains(new Uri(issuer, UriKind.Absolute)));
+            // Issuers are compared as Uri values; an issuer that is not an absolute URI is rejected.
+            return new DynamicOpenIdJwtValidator(issuer => Uri.TryCreate(issuer, UriKind.Absolute, out var uri) && lookup.Contains(uri));
         }
 
         /// <summary>

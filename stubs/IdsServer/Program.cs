@@ -3,6 +3,7 @@
 // Connect discovery document and key set, and a classic ASP.NET SignalR 2 event channel (the
 // serverSentEvents transport only), to which api/logout sends hub "LogOut", method "Notify".
 // Start: dotnet run --project stubs/IdsServer -- --urls "http://localhost:5080;https://localhost:5443"
+// With --PathBase /ids it serves everything under that path instead, as an IDS behind a tenant path.
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -16,6 +17,7 @@ var builder = WebApplication.CreateBuilder(args);
 // SignalR 2 clients read case-sensitive keys (C, M, S, H, A, Response): names stay as written.
 builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = null);
 var app = builder.Build();
+var pathBase = new PathString(app.Configuration["PathBase"]);
 
 using var signingKey = RSA.Create(2048);
 var keyId = Guid.NewGuid().ToString("N");
@@ -24,13 +26,20 @@ var issuedTokens = new ConcurrentDictionary<string, bool>();
 var streams = new ConcurrentDictionary<string, EventStream>();
 long lastMessageId = 1;
 
-string Issuer() => (app.Urls.FirstOrDefault(url => url.StartsWith("https://")) ?? app.Urls.First()).TrimEnd('/') + "/";
+string Issuer() => (app.Urls.FirstOrDefault(url => url.StartsWith("https://")) ?? app.Urls.First()).TrimEnd('/') + pathBase + "/";
 string Encode(object value) => Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(value));
 
 app.Use(async (context, next) =>
 {
     // Kestrel keeps "//" in the path; the library asks for "//signalr/signalr/..." when its base URL ends in "/".
     context.Request.Path = new PathString(Regex.Replace(context.Request.Path.Value ?? "/", "/{2,}", "/"));
+    if (!context.Request.Path.StartsWithSegments(pathBase, out var path))
+    {
+        context.Response.StatusCode = StatusCodes.Status404NotFound;
+        return;
+    }
+
+    (context.Request.PathBase, context.Request.Path) = (pathBase, path);
     string authToken = context.Request.Headers["AFSAuthToken"];
     if (context.Request.Path.StartsWithSegments("/signalr")
         && (authToken is null || !(issuedTokens.ContainsKey(authToken) || sessionKeys.Values.Contains(authToken))))
@@ -76,8 +85,8 @@ app.MapPost("/api/tokens", (string sub, string sid, int? lifetime) =>
 
 app.MapGet("/.well-known/openid-configuration", (HttpRequest request) => new
 {
-    issuer = $"{request.Scheme}://{request.Host}/",
-    jwks_uri = $"{request.Scheme}://{request.Host}/.well-known/jwks"
+    issuer = $"{request.Scheme}://{request.Host}{request.PathBase}/",
+    jwks_uri = $"{request.Scheme}://{request.Host}{request.PathBase}/.well-known/jwks"
 });
 
 app.MapGet("/.well-known/jwks", () =>

@@ -38,7 +38,8 @@ namespace Melnotro.Sdk.Ids.Tests
         {
             var service = this.Service();
 
-            Assert.True(await service.TryConnectAsync(this.ids.HttpUrl.AbsoluteUri, "session-1"));
+            // The IDS URL as a user writes it, with no slash after its tenant path.
+            Assert.True(await service.TryConnectAsync(this.ids.HttpUrl.AbsoluteUri.TrimEnd('/'), "session-1"));
             Assert.False(await service.TryConnectAsync(this.ids.Issuer, "session-2"));
 
             await this.AssertLogOutRemovesNamedSessionsAsync();

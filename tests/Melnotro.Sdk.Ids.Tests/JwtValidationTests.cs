@@ -63,6 +63,7 @@ namespace Melnotro.Sdk.Ids.Tests
             var token = await this.ids.TokenAsync("carol");
 
             Assert.Equal("carol", JwtValidatorFactory.FromIdentityEndpoint(this.ids.HttpUrl, forceHttps: false).ValidateJwt(token).Subject);
+            Assert.Equal("carol", JwtValidatorFactory.FromIdentityEndpoint(new Uri(this.ids.HttpUrl.AbsoluteUri.TrimEnd('/')), forceHttps: false).ValidateJwt(token).Subject);
             Assert.Equal("carol", (await JwtValidatorFactory.FromIdentityEndpoint(new Uri(this.ids.Issuer), this.ids.Issuer).ValidateJwtAsync(token)).Subject);
             Assert.Null(JwtValidatorFactory.FromIdentityEndpoint(this.ids.HttpUrl, "https://other.invalid/", false).ValidateJwt(token));
         }

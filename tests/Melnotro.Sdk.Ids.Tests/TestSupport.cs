@@ -23,10 +23,12 @@ namespace Melnotro.Sdk.Ids.Tests
 
         public IdsServerFixture()
         {
-            this.HttpUrl = new Uri($"http://localhost:{FreePort()}/");
-            this.Issuer = $"https://localhost:{FreePort()}/";
+            // The IDS lives under a tenant path, as it may in a real deployment.
+            var (httpPort, httpsPort) = (FreePort(), FreePort());
+            this.HttpUrl = new Uri($"http://localhost:{httpPort}/ids/");
+            this.Issuer = $"https://localhost:{httpsPort}/ids/";
             var start = new ProcessStartInfo(
-                "dotnet", $"IdsServer.dll --urls \"{this.HttpUrl.OriginalString.TrimEnd('/')};{this.Issuer.TrimEnd('/')}\"")
+                "dotnet", $"IdsServer.dll --PathBase /ids --urls \"http://localhost:{httpPort};https://localhost:{httpsPort}\"")
             {
                 WorkingDirectory = AppContext.BaseDirectory
             };

@@ -84,19 +84,29 @@ namespace Melnotro.Sdk.Ids.Infrastructure.Scope
 
             isDisposed = true;
 
-            // One shared try: if the callback or any Dispose throws, the remaining resources are
-            // left undisposed and the error is only logged, never rethrown.
+            // If the callback or a Dispose throws, the error is only logged, never rethrown, and
+            // the remaining resources are still disposed.
             try
             {
                 // The callback runs before the resources are disposed so it can still detach
                 // handlers from a live connection.
                 onDispose?.Invoke();
-
-                while (disposables.TryTake(out var disposable)) disposable?.Dispose();
             }
             catch (Exception e)
             {
                 logger?.LogException("Could not dispose linked lifetime resources.", e);
+            }
+
+            while (disposables.TryTake(out var disposable))
+            {
+                try
+                {
+                    disposable?.Dispose();
+                }
+                catch (Exception e)
+                {
+                    logger?.LogException("Could not dispose linked lifetime resources.", e);
+                }
             }
         }
 

@@ -24,7 +24,8 @@ namespace Melnotro.Sdk.Ids.Services.Clients
 
         private HttpRequestMessage CreateHttpRequestMessage(Uri baseUri, HttpMethod method, string path)
         {
-            var requestUri = new Uri(baseUri, path);
+            // The base path gets a trailing slash so the path is added to it, as for the channel URL.
+            var requestUri = new Uri(new UriBuilder(baseUri) { Path = baseUri.AbsolutePath.TrimEnd('/') + "/" }.Uri, path);
             var request = new HttpRequestMessage(method, requestUri);
             request.Headers.Accept.Clear();
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
