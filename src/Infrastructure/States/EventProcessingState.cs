@@ -33,7 +33,7 @@ namespace Melnotro.Sdk.Ids.Infrastructure.States
         /// <param name="current">The last sequence ID.</param>
         /// <param name="previous">The previous last sequence ID.</param>
         /// <returns>Returns the last sequence ID before it was set.</returns>
-        public int SetLastSequenceId(int current, int previous) => Interlocked.CompareExchange(ref lastSequenceId, @current, previous);
+        public int SetLastSequenceId(int current, int previous) => Interlocked.CompareExchange(ref lastSequenceId, current, previous);
 
         /// <summary>
         /// Resets the last sequence ID variable.

@@ -130,9 +130,9 @@ namespace Melnotro.Sdk.Ids.Jwt.Validators
             var ex = new IDSClientInvalidSessionException("Access denied! User login required for this service.",
                 String.Empty);
             ex.Data.Add("jti", jti);
-            if (st.Payload.TryGetValue("sid", out object subj))
+            if (st.Payload.TryGetValue("sid", out object sid))
             {
-                ex.Data.Add("sid", subj);
+                ex.Data.Add("sid", sid);
             }
 
             return ex;

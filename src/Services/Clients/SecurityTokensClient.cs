@@ -14,7 +14,7 @@ namespace Melnotro.Sdk.Ids.Services.Clients
         {
             // Each call uses its own HttpClient and disposes it when done.
             using var httpClient = new HttpClient();
-            var request = CreateHttpRequestMessage(baseUri, HttpMethod.Get, $"api/eventchannels/securitytokens");
+            var request = CreateHttpRequestMessage(baseUri, HttpMethod.Get, "api/eventchannels/securitytokens");
             request.Headers.Add("AFSSessionID", sessionId);
             var response = await httpClient.SendAsync(request, cancellation).ConfigureAwait(false);
             // A non-success status throws HttpRequestException before the body is read.
