@@ -69,16 +69,7 @@ namespace Melnotro.Sdk.Ids.Jwt
                 });
         }
 
-        private static Uri GetConfigUrl(Uri rootUrl)
-        {
-            var builder = new UriBuilder(rootUrl);
-            if (!builder.Path.EndsWith("/"))
-            {
-                builder.Path += "/";
-            }
-
-            return new Uri(builder.Uri, "api/clientconfig");
-        }
+        private static Uri GetConfigUrl(Uri rootUrl) => SharedHttpClient.CombineUrl(rootUrl, "api/clientconfig");
 
         private static async Task<TResponse> GetResponseAsync<TResponse>(HttpClient http, Uri configUrl, CancellationToken cancellation)
         {

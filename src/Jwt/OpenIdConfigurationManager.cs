@@ -95,10 +95,8 @@ internal class OpenIdConfigurationManager
 
     public static Uri BuildConfigurationUrl(Uri identityEndpoint, bool forceHttps)
     {
-        // The path gets a trailing slash so the document path is added to it, not put in place
-        // of its last segment, such as a tenant path.
-        var configurationUrl = new Uri(
-            new UriBuilder(identityEndpoint) { Path = identityEndpoint.AbsolutePath.TrimEnd('/') + "/" }.Uri, RFC8414_OPENID_CONFIGURATION_PATH);
+        var configurationUrl = SharedHttpClient.CombineUrl(
+            identityEndpoint, RFC8414_OPENID_CONFIGURATION_PATH);
 
         // Port -1 drops an explicit port such as 80 so the https default port is used.
         if (forceHttps && configurationUrl.Scheme != Uri.UriSchemeHttps)

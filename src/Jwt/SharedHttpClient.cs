@@ -12,6 +12,21 @@ namespace Melnotro.Sdk.Ids.Jwt
         /// </summary>
         public static HttpClient Instance { get; } = new HttpClient();
 
+        /// <summary>
+        /// Resolves a relative path under a base URL. The base path gets a trailing slash, so the
+        /// path is added to it, not put in place of its last segment, such as a tenant path.
+        /// </summary>
+        public static Uri CombineUrl(Uri baseUrl, string relativePath)
+        {
+            var builder = new UriBuilder(baseUrl);
+            if (!builder.Path.EndsWith("/"))
+            {
+                builder.Path += "/";
+            }
+
+            return new Uri(builder.Uri, relativePath);
+        }
+
         public static HttpWebRequest BuildRequest(Uri url)
         {
             var req = HttpWebRequest.CreateHttp(url);

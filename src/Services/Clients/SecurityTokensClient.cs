@@ -1,4 +1,5 @@
 using Melnotro.Sdk.Ids.Contracts.Models.Dto.ApiResponses;
+using Melnotro.Sdk.Ids.Jwt;
 using Newtonsoft.Json;
 using System;
 using System.Net.Http;
@@ -24,8 +25,7 @@ namespace Melnotro.Sdk.Ids.Services.Clients
 
         private HttpRequestMessage CreateHttpRequestMessage(Uri baseUri, HttpMethod method, string path)
         {
-            // The base path gets a trailing slash so the path is added to it, as for the channel URL.
-            var requestUri = new Uri(new UriBuilder(baseUri) { Path = baseUri.AbsolutePath.TrimEnd('/') + "/" }.Uri, path);
+            var requestUri = SharedHttpClient.CombineUrl(baseUri, path);
             var request = new HttpRequestMessage(method, requestUri);
             request.Headers.Accept.Clear();
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
